@@ -218,7 +218,9 @@ Usage: emc [/?] < FilePath
                     Console.InputEncoding = Encoding.UTF8;
                     break;
                 case "out":
+                    var _in = Console.In;
                     Console.OutputEncoding = Encoding.UTF8;
+                    Console.SetIn(_in);
                     break;
                 case "all":
                     Console.InputEncoding = Encoding.UTF8;
@@ -234,7 +236,7 @@ Usage: emc [/?] < FilePath
         static void proc_o(params string[] args)
         {
             config.outdir = args[1];
-            var _t = Path.Combine(config.rootpath.Replace("/", "\\"), args[1].Replace("/", "\\"));
+            var _t = Path.Combine(config.rootpath.Replace('/', Path.DirectorySeparatorChar), args[1].Replace('/', Path.DirectorySeparatorChar));
             if (!Directory.Exists(_t))
             {
                 Directory.CreateDirectory(_t);
@@ -248,9 +250,9 @@ Usage: emc [/?] < FilePath
             {
                 config.rootpath = args[1];
             }
-            if (!config.rootpath.EndsWith("\\"))
+            if (!config.rootpath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                config.rootpath += "\\";
+                config.rootpath += Path.DirectorySeparatorChar;
             }
             Console.WriteLine("工作路径:" + config.rootpath);
         }
@@ -383,7 +385,7 @@ Usage: emc [/?] < FilePath
             } 
             else 
             {
-                string _t = config.outdir.Replace("/", "\\") + "\\" + Path.GetFileNameWithoutExtension(filename) + ".beam";
+                string _t = config.outdir.Replace('/', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(filename) + ".beam";
                 if (File.Exists(_t))
                 {
                     return File.GetLastWriteTime(filename) > File.GetLastWriteTime(_t);
@@ -516,8 +518,8 @@ Usage: emc [/?] < FilePath
         public Config_Info()
         {
             rootpath = Directory.GetCurrentDirectory();
-            if (!rootpath.EndsWith("\\"))
-                rootpath += "\\";
+            if (!rootpath.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                rootpath += Path.DirectorySeparatorChar;
             Flush();
         }
         private string _run_args;
