@@ -304,7 +304,7 @@ Usage: emc [/?] < FilePath
 
         static void proc_arg(params string[] args)
         {
-            config.otherargs = args[1].Trim();
+            config.otherargs = string.Join(" ", args, 1, args.Length - 1).Trim();
             config.Flush();
         }
 
@@ -399,11 +399,12 @@ Usage: emc [/?] < FilePath
 
         static void RunErlc(object arg)
         {
+            int pid = 0;
             try
             {
                 Interlocked.Increment(ref count);
                 var p = arg as object[];
-                int pid = Convert.ToInt32(p[0]);
+                pid = Convert.ToInt32(p[0]);
                 string pa = p[1].ToString();
                 if (pa.StartsWith(config.rootpath, StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -437,10 +438,6 @@ Usage: emc [/?] < FilePath
                     b = pt.HasExited;
                     pt.Close();
                 }
-                lock (threadpool)
-                {
-                    threadpool.Remove(pid);
-                }
             }
             catch (Exception e)
             {
@@ -448,6 +445,10 @@ Usage: emc [/?] < FilePath
             }
             finally
             {
+                lock (threadpool)
+                {
+                    threadpool.Remove(pid);
+                }
                 Interlocked.Decrement(ref count);
             }
         }

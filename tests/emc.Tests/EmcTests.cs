@@ -22,7 +22,7 @@ public class EmcTests : IDisposable
         File.WriteAllText(full, text);
     }
 
-    string Emc(string args, string input = "")
+    string Emc(string args, string input = "", string? path = null)
     {
         var info = new ProcessStartInfo("mono", $"\"{Exe}\" {args}")
         {
@@ -32,11 +32,14 @@ public class EmcTests : IDisposable
             StandardOutputEncoding = Encoding.UTF8,
         };
         info.Environment["LANG"] = "C.UTF-8";
+        if (path != null) info.Environment["PATH"] = path;
         using var p = Process.Start(info)!;
         var output = p.StandardOutput.ReadToEndAsync();
         p.StandardInput.Write(input);
         p.StandardInput.Close();
-        Assert.True(p.WaitForExit(120000), "emc did not end");
+        var ended = p.WaitForExit(120000);
+        if (!ended) p.Kill();
+        Assert.True(ended, "emc did not end");
         return output.Result;
     }
 
@@ -114,9 +117,9 @@ public class EmcTests : IDisposable
     {
         Write("work/src/b.erl", "-module(b).\n-export([g/0]).\ng() -> 2.\n");
         var work = Path.Combine(dir, "work");
-        var output = Emc("", $"wkdir {work}\no out\ni inc\ndebug on\narg +warn_all\nfile src/b.erl\n");
+        var output = Emc("", $"wkdir {work}\no out\ni inc\ndebug on\narg +warn_all +report\nfile src/b.erl\n");
         Assert.Contains("工作路径:" + work + "/\n", output);
-        Assert.Contains("编译: +debug_info -I \"inc\" -o out +warn_all \"src/b.erl\"", output);
+        Assert.Contains("编译: +debug_info -I \"inc\" -o out +warn_all +report \"src/b.erl\"", output);
         Assert.True(Compiled("b", "work/out"));
     }
 
@@ -132,6 +135,8 @@ public class EmcTests : IDisposable
         output = Emc("", "o ebin\nclear on\nroot src\n");
         Assert.Contains("src/a.erl", output);
         Assert.Contains("src/sub/c.erl:3:8: syntax error before: '.'", output);
+        output = Emc("", "o ebin\nclear on\ndir src\n", path: dir);
+        Assert.Single(Regex.Matches(output, "执行时间:.*秒."));
     }
 
     [Fact]
