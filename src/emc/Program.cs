@@ -418,7 +418,6 @@ Usage: emc [/?] < FilePath
 
                 string arg2 = config.run_args + " \"" + pa + "\"";
                 Console.WriteLine("[{0}:{1}] 编译:{2}", pid, count, arg2);
-                bool b = false;
                 using (Process pt = new Process())
                 {
                     pt.StartInfo.WorkingDirectory = config.rootpath;
@@ -435,7 +434,6 @@ Usage: emc [/?] < FilePath
                     pt.BeginOutputReadLine();
                     pt.BeginErrorReadLine();
                     pt.WaitForExit();
-                    b = pt.HasExited;
                     pt.Close();
                 }
             }
