@@ -100,7 +100,7 @@ Usage: emc [/?] < FilePath
             }
         }
         static Dictionary<string, CommandItem> Funcs;
-        static Dictionary<int, System.Threading.Thread> threadpool;
+        static Dictionary<int, Thread> threadpool;
         static int count = 0;
         static bool ParamProc(string[] args)
         {
@@ -127,7 +127,7 @@ Usage: emc [/?] < FilePath
                 }
                 if (arg.EndsWith(".emc", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    var stream = new System.IO.StreamReader(arg);
+                    var stream = new StreamReader(arg);
                     Console.SetIn(stream);
                     doMain();
                 }
